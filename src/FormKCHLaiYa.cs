@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Foundation;
-using Windows.Storage.Streams;
 using PriroZa.Properties;
 
 namespace PriroZa
