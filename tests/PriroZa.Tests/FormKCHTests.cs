@@ -29,7 +29,11 @@ namespace PriroZa.Tests
 
         public void Dispose()
         {
-            FormKCH.MyUsbDevice = null;
+            if (FormKCH.MyUsbDevice != null)
+            {
+                FormKCH.MyUsbDevice.Close();
+                FormKCH.MyUsbDevice = null;
+            }
             form.Dispose();
         }
 
@@ -85,7 +89,7 @@ namespace PriroZa.Tests
                 "1900 a4 09 4e 00 70 30 31 32 2e 33 35",    // p012.35
                 "1300 a4 09 4e 00 2b 30 30 33 2e 35 30",    // +003.50
                 "400 a4 09 4e 00 2b 30 30 39 2e 39 39",     // +009.99 within 1 s: dropped
-                "700 a4 03 4e 00 70 30",                    // too short, 1.1 s after the last accepted one
+                "800 a4 03 4e 00 70 30",                    // too short, 1.2 s after the last accepted one
                 "1300 a4 09 4e 00 2b 30 78 31 2e 32 33"))   // +0x1.23 is not a number
             using (Form target = new Form())
             {
