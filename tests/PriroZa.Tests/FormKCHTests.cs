@@ -27,6 +27,11 @@ namespace PriroZa.Tests
 
         private readonly FormKCH form = new FormKCH();
 
+        /// <summary>
+        /// The question that closing asked last.
+        /// </summary>
+        private static string asked;
+
         public void Dispose()
         {
             if (FormKCH.MyUsbDevice != null)
@@ -121,6 +126,7 @@ namespace PriroZa.Tests
                 Ui.Click(connected, "btnConn");
                 Answer("Cancel");
                 connected.Close();
+                Assert.Equal("尚在连接中，确定要退出程序吗？", asked);
                 Assert.False(connected.IsDisposed);
                 Assert.True(FormKCH.MyUsbDevice.IsOpen);
 
@@ -143,15 +149,12 @@ namespace PriroZa.Tests
                 while (dialog == null)
                 {
                     Thread.Sleep(50);
-                    dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "操作提示");
+                    dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "操作提示" && f.Visible);
                 }
                 dialog.BeginInvoke((Action)(() =>
                 {
-                    FieldInfo question = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-                    if ((string)question.GetValue(dialog) == "尚在连接中，确定要退出程序吗？")
-                    {
-                        dialog.Controls.Cast<Control>().OfType<Button>().Single(b => b.Text == button).PerformClick();
-                    }
+                    asked = (string)dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
+                    dialog.Controls.Cast<Control>().OfType<Button>().Single(b => b.Text == button).PerformClick();
                 }));
             }) { IsBackground = true }.Start();
         }
