@@ -95,14 +95,16 @@ namespace PriroZa
             // restores it.
             this.Resize += new System.EventHandler(this.Form1_Resize);
             NotifyIcon notify = new NotifyIcon();
+            // Disposed with the form, which takes the icon out of the tray.
+            this.components.Add(notify);
             //初始化一个引用
             //设置是否显示 和显示的文字
             notify.Visible = true;
             notify.Text = "我的托盘程序";
             notify.BalloonTipText = "欢迎使用本系统";
+            notify.Icon = Resources.logo;
             notify.ShowBalloonTip(1000);
             notify.BalloonTipText = "我的托盘程序";
-            notify.Icon = Resources.logo;
             notify.MouseDoubleClick += MyNotifyIcon_MouseDoubleClick;
         }
 

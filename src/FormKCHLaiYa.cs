@@ -60,16 +60,18 @@ namespace PriroZa
             // window, and only a double-click on the tray icon brings it back.
             this.Resize += new System.EventHandler(this.Form1_Resize);
             NotifyIcon notify = new NotifyIcon();
+            // Disposed with the form, which takes the icon out of the tray.
+            this.components.Add(notify);
             //初始化一个引用
             //设置是否显示 和显示的文字
             notify.Visible = true;
             notify.Text = "我的托盘程序";
             notify.BalloonTipText = "欢迎使用本系统";
+            notify.Icon = Resources.logo;
             // The balloon shows the text set above it; changing BalloonTipText afterwards does not
             // alter the balloon already shown.
             notify.ShowBalloonTip(1000);
             notify.BalloonTipText = "我的托盘程序";
-            notify.Icon = Resources.logo;
             notify.MouseDoubleClick += MyNotifyIcon_MouseDoubleClick;
         }
 
