@@ -69,7 +69,7 @@ namespace PriroZa
                /// </summary>
                byte[] b7 = new byte[] { 0xa4, 0x01, 0x5b, 0x00, 0xfe, 0x00, 0x00 };
         /// <summary>
-        /// Holds the result of the latest write; read only when an exception is caught.
+        /// Holds the result of the latest write; shown when an exception is caught.
         /// </summary>
         ErrorCode ec = ErrorCode.None;
 
@@ -252,6 +252,7 @@ namespace PriroZa
                 // Cleared even when the device was not open, so the next click always tries a
                 // fresh open.
                 MyUsbDevice = null;
+                this.issendkey = false;
                 UsbDevice.Exit();
                 btnConn.Text = "连    接";
                 lblinfo.Text = "断开连接";
@@ -299,8 +300,9 @@ namespace PriroZa
                     int tranceferLength;
 
                     // The seven commands go out in this fixed order, each with a 2000 ms timeout;
-                    // each result only overwrites ec.
+                    // the first that fails stops the setup with its code in ec.
                     ec = writer.Write(b1, 2000, out tranceferLength);
+                    if (ec != ErrorCode.None) throw new Exception("连接失败");
                     LastDataEventDate = DateTime.Now;
                     // Busy-waits 100 ms on the UI thread. Resetting LastDataEventDate here also
                     // feeds the 1-second filter in OnRxEndPointData.
@@ -309,32 +311,38 @@ namespace PriroZa
                     }
                     // b2 and b3 hold the same bytes, so this command is sent twice.
                     ec = writer.Write(b2, 2000, out tranceferLength);
+                    if (ec != ErrorCode.None) throw new Exception("连接失败");
                     LastDataEventDate = DateTime.Now;
                     while ((DateTime.Now - LastDataEventDate).TotalMilliseconds < 100)
                     {
                     }
 
                     ec = writer.Write(b3, 2000, out tranceferLength);
+                    if (ec != ErrorCode.None) throw new Exception("连接失败");
                     LastDataEventDate = DateTime.Now;
                     while ((DateTime.Now - LastDataEventDate).TotalMilliseconds < 100)
                     {
                     }
                     ec = writer.Write(b4, 2000, out tranceferLength);
+                    if (ec != ErrorCode.None) throw new Exception("连接失败");
                     LastDataEventDate = DateTime.Now;
                     while ((DateTime.Now - LastDataEventDate).TotalMilliseconds < 100)
                     {
                     }
                     ec = writer.Write(b5, 2000, out tranceferLength);
+                    if (ec != ErrorCode.None) throw new Exception("连接失败");
                     LastDataEventDate = DateTime.Now;
                     while ((DateTime.Now - LastDataEventDate).TotalMilliseconds < 100)
                     {
                     }
                     ec = writer.Write(b6, 2000, out tranceferLength);
+                    if (ec != ErrorCode.None) throw new Exception("连接失败");
                     LastDataEventDate = DateTime.Now;
                     while ((DateTime.Now - LastDataEventDate).TotalMilliseconds < 100)
                     {
                     }
                     ec = writer.Write(b7, 2000, out tranceferLength);
+                    if (ec != ErrorCode.None) throw new Exception("连接失败");
                     LastDataEventDate = DateTime.Now;
                     while ((DateTime.Now - LastDataEventDate).TotalMilliseconds < 100)
                     {
@@ -346,8 +354,8 @@ namespace PriroZa
                 }
                 catch (Exception ex)
                 {
-                    // Shows the error code only if a write had left a code other than None before
-                    // the exception.
+                    // Shows the error code only if a write failed or had left a code other than
+                    // None before the exception.
                     lblinfo.Text = (ec != ErrorCode.None ? ec + ":" : String.Empty) + ex.Message;
                 }
             }
