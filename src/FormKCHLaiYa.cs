@@ -138,8 +138,10 @@ namespace PriroZa
 
         private void button1_Click(object sender, EventArgs e)
         {
-            // Each click creates a fresh list and a fresh watcher; the previous watcher is not
-            // stopped here.
+            // Each click stops the previous scan and its timer, then creates a fresh list and a
+            // fresh watcher.
+            this.StopBleDeviceWatcher();
+            timer.Stop();
             DeviceList = new List<BluetoothLEDevice>();
             // Active scanning requests scan responses as well as advertisements.
             this.Watcher = new BluetoothLEAdvertisementWatcher { ScanningMode = BluetoothLEScanningMode.Active };

@@ -56,16 +56,21 @@ namespace PriroZa.Tests
         }
 
         [Fact]
-        public void ScanWithoutCaliperStopsAfterFifteenSeconds()
+        public void AFurtherClickStopsTheScanBeforeAndAScanWithoutCaliperStopsAfterFifteenSeconds()
         {
-            using (DeviceFile ble = new DeviceFile(Devices, "A4C138000001 -70", "A4C138000002 -60 温度计"))
+            string[] devices = Enumerable.Range(1, 20).Select(i => (0xA4C138000000UL + (ulong)i).ToString("X") + " -70").ToArray();
+            using (DeviceFile ble = new DeviceFile(Devices, devices))
             {
                 form.Show();
+                Ui.Click(form, "button1");
+                Ui.PumpUntil(() => false, 1000);
                 Stopwatch watch = Stopwatch.StartNew();
                 Ui.Click(form, "button1");
                 Assert.True(Ui.PumpUntil(() => ble.Lines.Contains("停止搜索"), 17000));
                 Assert.InRange(watch.ElapsedMilliseconds, 14900, 17000);
-                Assert.Equal(new[] { 0xA4C138000001UL + "|Completed", 0xA4C138000002UL + "|Completed", "停止搜索" }, ble.Lines);
+                // The first scan printed only what it saw before the second click.
+                Assert.InRange(ble.Lines.Length - devices.Length - 1, 1, 5);
+                Assert.Equal("停止搜索", ble.Lines.Last());
             }
         }
     }
