@@ -181,6 +181,10 @@ namespace PriroZa
                  timer1_Tick(null, null);
                  currentDevice.ConnectionStatusChanged += new TypedEventHandler<BluetoothLEDevice, object>(this.CurrentDevice_ConnectionStatusChanged1);
              }
+             else
+             {
+                 currentDevice.Dispose();
+             }
           
          }
      };

@@ -38,7 +38,7 @@ namespace Windows.Devices.Bluetooth
         Disconnected = 0
     }
 
-    public class BluetoothLEDevice
+    public class BluetoothLEDevice : IDisposable
     {
         /// <summary>
         /// The devices listed when the latest scan started.
@@ -74,6 +74,13 @@ namespace Windows.Devices.Bluetooth
         public static IAsyncOperation<BluetoothLEDevice> FromBluetoothAddressAsync(ulong bluetoothAddress)
         {
             return new DeviceLookup(() => listed.FirstOrDefault(d => d.BluetoothAddress == bluetoothAddress));
+        }
+
+        /// <summary>
+        /// Nothing connects, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         internal static List<BluetoothLEDevice> ReadListed()
