@@ -176,9 +176,10 @@ namespace PriroZa
              var currentDevice = asyncInfo.GetResults();
              if (currentDevice.Name.IndexOf("卡尺") > -1)
              {
-                 // Stops scanning at the first matching name, but lookups already in flight can
-                 // still match and subscribe again.
-                 timer1_Tick(null, null);
+                 // Stops scanning at the first matching name, unless a newer scan has replaced
+                 // this watcher; lookups already in flight can still match and subscribe again.
+                 if (watcher == this.Watcher)
+                     timer1_Tick(null, null);
                  currentDevice.ConnectionStatusChanged += new TypedEventHandler<BluetoothLEDevice, object>(this.CurrentDevice_ConnectionStatusChanged1);
              }
              else
