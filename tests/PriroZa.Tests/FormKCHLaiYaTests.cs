@@ -58,7 +58,8 @@ namespace PriroZa.Tests
         [Fact]
         public void AFurtherClickStopsTheScanBeforeAndAScanWithoutCaliperStopsAfterFifteenSeconds()
         {
-            string[] devices = Enumerable.Range(1, 20).Select(i => (0xA4C138000000UL + (ulong)i).ToString("X") + " -70").ToArray();
+            ulong[] addresses = Enumerable.Range(1, 20).Select(i => 0xA4C138000000UL + (ulong)i).ToArray();
+            string[] devices = addresses.Select(a => a.ToString("X") + " -70").ToArray();
             using (DeviceFile ble = new DeviceFile(Devices, devices))
             {
                 form.Show();
@@ -70,7 +71,7 @@ namespace PriroZa.Tests
                 Assert.InRange(watch.ElapsedMilliseconds, 14900, 17000);
                 // The first scan printed only what it saw before the second click.
                 Assert.InRange(ble.Lines.Length - devices.Length - 1, 1, 5);
-                Assert.Equal("停止搜索", ble.Lines.Last());
+                Assert.Equal(addresses.Select(a => a + "|Completed").Concat(new[] { "停止搜索" }), ble.Lines.Skip(ble.Lines.Length - devices.Length - 1));
             }
         }
     }
